@@ -151,13 +151,10 @@ public class Bipartite{
 						if(changed) break;
 					}
 				}else{
-					var adjvlist = G[i];
-					var match_for_adjv = adjvlist.Where(j => (matchs[j]) >= 1);
-					if(match_for_adjv.Any())
+					// A right vertex is left only along its matched edge.
+					if(match[i] != NIL)
 					{
-						foreach(int j in match_for_adjv){
-							changed = changed || T.AddUnique(j);
-						}
+						changed = T.AddUnique(match[i]);
 						if(changed) break;
 					}
 				}
