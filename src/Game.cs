@@ -3084,6 +3084,7 @@ public class Game : MonoBehaviour
                 DoUndo();
             }
         }
+        if (ReInput.players.GetPlayer(0).GetButtonDown("restart")) { DoRestart(); }
 
         // While a camera sequence runs, undo still works, but movement input and effects are
         // paused.

@@ -1054,8 +1054,7 @@ public class GameState
 
     bool Free(Coord c, Entity except)
     {
-        Entity o = Solid(c, except);
-        return o == null || o == player;
+        return Solid(c, except) == null;
     }
 
     void PivotMove(Entity s, Direction d, Direction to)

@@ -28,6 +28,7 @@ namespace UnityEngine
 
         public static void RegisterScene(string name, Action build) { scenes[name] = build; }
 
+        // Forgets all objects, pending loads, time, input, the quit flag and the random state, then loads scene.
         public static void Start(string scene)
         {
             foreach (GameObject go in objects) Forgotten(go);
@@ -45,10 +46,12 @@ namespace UnityEngine
             fixedSteps = 0;
             Time.Reset();
             Input.Reset();
+            Random.InitState(0);
             Load(scene);
             foreach (MonoBehaviour mb in Live()) if (mb.awoken) Send(mb, "OnApplicationFocus", true);
         }
 
+        // Takes go and its children out of the scene: no messages, not found; Instantiate makes live copies.
         public static GameObject MakePrefab(GameObject go) { MarkPrefab(go); prefabs.Add(go); return go; }
 
         static void Forgotten(GameObject go)
@@ -77,6 +80,8 @@ namespace UnityEngine
             return relative;
         }
 
+        // One frame: key edges, time, FixedUpdate steps due, Start, Update, components' own ticks (animation,
+        // audio), Invoke and coroutines, LateUpdate, then the destroy queue and a pending scene load.
         public static void Frame()
         {
             Time.frameCount++;
@@ -407,7 +412,7 @@ namespace UnityEngine
     public static class Time
     {
         public static float deltaTime, time, unscaledTime, timeScale = 1f, fixedDeltaTime = 0.02f;
-        internal static int frameCount;
+        public static int frameCount;
         internal static float levelLoadTime;
         public static float timeSinceLevelLoad { get { return time - levelLoadTime; } }
 

@@ -148,7 +148,7 @@ namespace UnityEngine
             }
             set { this = Euler(value); }
         }
-        static float Wrap(float a) { a %= 360f; if (a < 0f) a += 360f; return a >= 360f ? 0f : a; }
+        static float Wrap(float a) { a %= 360f; if (a < 0f) a += 360f; return a >= 360f ? 0f : a + 0f; }
 
         public static Quaternion LookRotation(Vector3 forward) { return LookRotation(forward, Vector3.up); }
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
@@ -298,7 +298,7 @@ namespace UnityEngine
         static uint s0, s1, s2, s3;
         static Random() { InitState(0); }
 
-        public static void InitState(int seed)
+        internal static void InitState(int seed)
         {
             s0 = (uint)seed;
             s1 = s0 * 1812433253u + 1u;
