@@ -417,6 +417,7 @@ public class Console : MonoBehaviour {
         display.Add(">Hey, I'm Ralvinex. How can I help you?");
         // Input row; booting is cleared only after it exists, since typing writes to the last row.
         display.Add("_");
+        changed = true;
         booting = false;
     }
     /// <summary>
@@ -446,6 +447,7 @@ public class Console : MonoBehaviour {
         }
         // The trailing "_" is the cursor and is not part of question.
         display[display.Count-1] = question + "_";
+        changed = true;
     }
 
     void RedrawTextMesh() {

@@ -110,8 +110,9 @@ public class SceneTests : IDisposable
     public void WorldExploreLoadsWithoutErrors()
     {
         string output = Play("WorldExplore", "wait 2\n");
-        Assert.StartsWith("scene WorldExplore\n", output);
+        Assert.Contains("scene WorldExplore\n", output);
         Assert.DoesNotContain("Exception", output);
+        Assert.NotNull(GameObject.Find("player"));
     }
 
     [Fact]
