@@ -1343,6 +1343,8 @@ public class GameState
             if (isl == null || LevelCompleted(kv.Key)) continue;
             if (player.pos != isl.pos + kv.Value.Key || player.direction != kv.Value.Value) continue;
             pushtargetlevel = kv.Key;
+            // Off the world at once, so Game switches to the island's melody as it sees the target.
+            overworld = false;
             pushestotry = SinkDepth;
             exitPos = player.pos;
             exitDir = player.direction;
@@ -1386,7 +1388,6 @@ public class GameState
         {
             pushestotry--;
             recalccoastsplashes = true;
-            if (pushestotry == SinkDepth / 2 && IsLevel(pushtargetlevel)) overworld = false;
             if (pushestotry > 0)
             {
                 MoveIslands(Direction.Down);
