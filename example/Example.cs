@@ -128,6 +128,10 @@ public static class Example
                 case "joystick":
                     joystick = Rewired.ReInput.AttachJoystick();
                     break;
+                case "record":
+                    // Ticks record on the camera's RotateFilm, as the engine's inspector would.
+                    Camera.main.GetComponent<RotateFilm>().record = true;
+                    break;
                 case "quit":
                     return false;
                 default:
@@ -194,6 +198,8 @@ public static class Example
                 if (tm != null) b.Append(" text \"" + Shown(tm.text) + "\"");
                 var r = go.GetComponent<Renderer>();
                 if (r != null && r.sharedMaterial != null) b.Append(" material " + Values(r.sharedMaterial));
+                var ps = go.GetComponent<ParticleSystem>();
+                if (ps != null && ps.emitted > 0) b.Append(" emitted " + ps.emitted);
                 output.WriteLine(b.ToString());
             }
             // The attached joystick's motors at the level last set.

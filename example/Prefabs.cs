@@ -36,11 +36,13 @@ public static partial class Scenes
             clip.name = name;
             clip.length = cliplength;
             // Walking sets a foot down once a clip: the left foot in the _l clips, the right in _r.
+            // The blank clip does not move the feet, so a foot is where the body is: it is set
+            // down late in the step, once in the new cell (half-way it is still on the cell's edge).
             if (name.StartsWith("walk_init_") || name.StartsWith("walk_loop_"))
             {
                 var e = new AnimationEvent();
                 e.functionName = name.EndsWith("_l") ? "LStepEvent" : "RStepEvent";
-                e.time = cliplength / 2;
+                e.time = cliplength * 0.9f;
                 clip.AddEvent(e);
             }
             anim.AddClip(clip, name);

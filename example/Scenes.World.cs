@@ -122,17 +122,18 @@ public static partial class Scenes
 
     /// <summary>
     /// The escape menu (Continue, Load, Quit) with its load page, and the hint console beside it.
+    /// EscMenuContainer sits on the main page, so it stops taking input while the load page shows.
     /// </summary>
     static void BuildEscMenu(Game game)
     {
         var menu = Obj("EscMenu");
-        var esc = menu.AddComponent<EscMenuContainer>();
+        var main = Obj("Main", menu);
+        var esc = main.AddComponent<EscMenuContainer>();
         esc.SceneContainer = menu;
         esc.game = game;
         esc.disabledColor = new Color(0.5f, 0.5f, 0.5f, 1f);
         game.escmenu = menu;
 
-        var main = Obj("Main", menu);
         esc.EscMenuGO = main;
         esc.selector = Model("Selector", main);
         string[] labels = { "Continue", "Load", "Quit" };

@@ -11,6 +11,9 @@ public class Entity
     public Coord pos;
     public Direction direction = Direction.None;
     public string dat = string.Empty;
+    // The island a sausage belongs to; empty for a world sausage. Kept out of dat, which Game
+    // reads as an island's name for every entity.
+    public string level = string.Empty;
     public int tileset;
     public int tilenum;
     public int cookdata;

@@ -5,8 +5,8 @@
 //   TYPE x y z DIR [key=value ...]
 //       An entity: TYPE an EntType name, x y z its cell (x east, y south, z up), DIR a Direction
 //       name (its facing; a sausage lies over its cell and the next one that way). Keys:
-//         dat    a word: an island's name, a pedastal's briefing key, "1" for a red tree, and
-//                for a sausage the island it belongs to (none: a world sausage)
+//         dat    a word: an island's name, a pedastal's briefing key, "1" for a red tree
+//         level  the island a sausage belongs to (none: a world sausage)
 //         ts tn  tileset and tile number (a block's look, sound and footprints; a sausage with
 //                ts other than 0 has the temple look)
 //         cook   a sausage's cooked sides, two bits a side (see Entity); rot 0/1 which long
@@ -250,6 +250,7 @@ public class GameState
             switch (k)
             {
                 case "dat": e.dat = v; break;
+                case "level": e.level = v; break;
                 case "ts": e.tileset = ParseUtils.IntParseFast(v); break;
                 case "tn": e.tilenum = ParseUtils.IntParseFast(v); break;
                 case "cook": e.cookdata = ParseUtils.IntParseFast(v); break;
@@ -316,6 +317,7 @@ public class GameState
             var l = new StringBuilder();
             l.Append(e.type).Append(' ').Append(e.pos.x).Append(' ').Append(e.pos.y).Append(' ').Append(e.pos.z).Append(' ').Append(e.direction);
             if (e.dat.Length > 0) l.Append(" dat=").Append(e.dat);
+            if (e.level.Length > 0) l.Append(" level=").Append(e.level);
             if (e.tileset != 0) l.Append(" ts=").Append(e.tileset);
             if (e.tilenum != 0) l.Append(" tn=").Append(e.tilenum);
             if (e.cookdata != 0) l.Append(" cook=").Append(e.cookdata);
@@ -551,7 +553,7 @@ public class GameState
     List<Entity> LiveSausages()
     {
         string owner = overworld ? string.Empty : pushtargetlevel;
-        return entities.Where(e => e.type == EntType.sausage && e.dat == owner).ToList();
+        return entities.Where(e => e.type == EntType.sausage && e.level == owner).ToList();
     }
 
     /// <summary>
@@ -786,7 +788,14 @@ public class GameState
     bool Refuse(Direction d)
     {
         Bump(player, d);
-        return false;
+        if (petals.Count == 0) return false;
+        // A shaken tree sheds its petals: nothing moves, but it takes a tick, since Game shows
+        // the effects of ticks.
+        var m = new Movement(player, Movement.MType.NoCanDo);
+        m.to = player.direction;
+        movements.Add(m);
+        player.movement = m;
+        return true;
     }
 
     void Chasm()
@@ -1308,10 +1317,10 @@ public class GameState
                 }
                 h++;
             }
-            if (overworld && s.dat.Length == 0 && wasraw && s.cookdata != 0)
+            if (overworld && s.level.Length == 0 && wasraw && s.cookdata != 0)
             {
                 // The first world sausage to start cooking.
-                bool first = !entities.Any(o => o != s && o.type == EntType.sausage && o.dat.Length == 0 && o.cookdata != 0);
+                bool first = !entities.Any(o => o != s && o.type == EntType.sausage && o.level.Length == 0 && o.cookdata != 0);
                 if (first) shoulddespawnstarts = true;
             }
         }
@@ -1336,7 +1345,7 @@ public class GameState
     void CheckEnter(Movement pm)
     {
         if (pm == null || pm.mtype != Movement.MType.WalkForward || metagame == null || player.Laden()) return;
-        if (entities.Any(e => e.type == EntType.sausage && e.dat.Length == 0 && e.cookdata != 0)) return;
+        if (entities.Any(e => e.type == EntType.sausage && e.level.Length == 0 && e.cookdata != 0)) return;
         foreach (var kv in metagame.playerpositions)
         {
             Entity isl = Island(kv.Key);
@@ -1471,7 +1480,7 @@ public class GameState
             if (s.type != EntType.sausage) continue;
             Entity c = s.Copy();
             c.pos = s.pos + isl.pos;
-            c.dat = pushtargetlevel;
+            c.level = pushtargetlevel;
             Add(c);
         }
         BuildBoxes();
@@ -1491,7 +1500,7 @@ public class GameState
             if (s.type != EntType.sausage) continue;
             Entity c = s.Copy();
             c.pos = s.pos + isl.pos;
-            c.dat = string.Empty;
+            c.level = string.Empty;
             c.cookdata = 0;
             if (Solid(c.pos, null) != null || Solid(c.pos + c.direction, null) != null) continue;
             Add(c);
