@@ -6,26 +6,8 @@ using UnityEngine;
 using Xunit;
 
 // The music jobs, played in WorldExplore as the example builds it.
-public class MusicTests : IDisposable
+public class MusicTests : GameTest
 {
-    readonly string dir;
-
-    public MusicTests()
-    {
-        dir = Path.Combine(Path.GetTempPath(), "musictests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        Environment.SetEnvironmentVariable("PLAYERPREFS_PATH", Path.Combine(dir, "prefs.txt"));
-        SaveGame.PersistentDataPath = Path.Combine(dir, "saves");
-        string root = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(root, "Assets"))) root = Path.GetDirectoryName(root);
-        Directory.SetCurrentDirectory(root);
-    }
-
-    public void Dispose()
-    {
-        Directory.Delete(dir, true);
-    }
-
     // A block of samples pulled from the synth the way the music's AudioSource pulls them.
     static float[] Samples(MusicSynth synth)
     {
@@ -37,7 +19,7 @@ public class MusicTests : IDisposable
 
     static Game Play(string script)
     {
-        Example.Run("WorldExplore", new StringReader(script), new StringWriter());
+        Play("WorldExplore", script);
         return UnityEngine.Object.FindObjectOfType<Game>();
     }
 

@@ -6,47 +6,11 @@ using Xunit;
 
 // The island jobs (play an island; the fork, ladders, pedestals and trees), each played from a
 // new game in WorldExplore with an input script, as the example joins the code.
-public class PlayTests : IDisposable
+public class PlayTests : GameTest
 {
-    readonly string dir;
-
-    public PlayTests()
-    {
-        dir = Path.Combine(Path.GetTempPath(), "playtests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        Environment.SetEnvironmentVariable("PLAYERPREFS_PATH", Path.Combine(dir, "prefs.txt"));
-        SaveGame.PersistentDataPath = Path.Combine(dir, "saves");
-        string root = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(root, "Assets"))) root = Path.GetDirectoryName(root);
-        Directory.SetCurrentDirectory(root);
-    }
-
-    public void Dispose()
-    {
-        Directory.Delete(dir, true);
-    }
-
-    // Words: U D L R the arrow keys, Z undo, X the R key (restart), E Escape, each pressed and then
-    // 0.7 s waited; wN waits N s; any other word is a script command with '_' for its spaces.
     static string Play(string words)
     {
-        var script = new StringWriter();
-        foreach (string w in words.Split(' '))
-        {
-            string key = w == "U" ? "UpArrow" : w == "D" ? "DownArrow" : w == "L" ? "LeftArrow" :
-                w == "R" ? "RightArrow" : w == "Z" ? "Z" : w == "X" ? "R" : w == "E" ? "Escape" : null;
-            if (key != null) script.WriteLine("press " + key + "\nwait 0.7");
-            else if (w[0] == 'w') script.WriteLine("wait " + w.Substring(1));
-            else script.WriteLine(w.Replace('_', ' '));
-        }
-        var output = new StringWriter();
-        Example.Run("WorldExplore", new StringReader(script.ToString()), output);
-        return output.ToString().Replace("\r\n", "\n");
-    }
-
-    static GameState State()
-    {
-        return UnityEngine.Object.FindObjectOfType<Game>().gamestate;
+        return Play("WorldExplore", Keys(words));
     }
 
     static Entity[] Sausages()

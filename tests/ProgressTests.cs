@@ -6,48 +6,8 @@ using Xunit;
 
 // The jobs of the progress issue, each played through the example with an input script: leaving a
 // won island, the save slots, the escape menu and the ending.
-public class ProgressTests : IDisposable
+public class ProgressTests : GameTest
 {
-    readonly string dir;
-
-    public ProgressTests()
-    {
-        dir = Path.Combine(Path.GetTempPath(), "progresstests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        Environment.SetEnvironmentVariable("PLAYERPREFS_PATH", Path.Combine(dir, "prefs.txt"));
-        SaveGame.PersistentDataPath = Path.Combine(dir, "saves");
-        SaveGame.slot = 0;
-        string d = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(d, "Assets"))) d = Path.GetDirectoryName(d);
-        Directory.SetCurrentDirectory(d);
-    }
-
-    public void Dispose()
-    {
-        Directory.Delete(dir, true);
-    }
-
-    // Keys as in the notes: U/D/L/R press that arrow and wait 0.7 s, wN waits N seconds.
-    static string Script(string keys)
-    {
-        var b = new System.Text.StringBuilder();
-        foreach (string k in keys.Split(' '))
-        {
-            if (k[0] == 'w') b.Append("wait " + k.Substring(1) + "\n");
-            else b.Append("press " + (k == "U" ? "Up" : k == "D" ? "Down" : k == "L" ? "Left" : "Right") + "Arrow\nwait 0.7\n");
-        }
-        return b.ToString();
-    }
-
-    static string Play(string scene, string script)
-    {
-        var output = new StringWriter();
-        Example.Run(scene, new StringReader(script), output);
-        return output.ToString().Replace("\r\n", "\n");
-    }
-
-    static GameState World() { return UnityEngine.Object.FindObjectOfType<Game>().gamestate; }
-
     // A save of the world after the given islands' key scripts, played on the state alone.
     static string SaveAfter(string keys)
     {
@@ -72,8 +32,8 @@ public class ProgressTests : IDisposable
     {
         // Slot 2, then the beach: enter, two rolls onto the grill, back onto the exit.
         string output = Play("ProfileSelect", "wait 0.3\npress RightArrow\npress Space\nwait 3.5\n" +
-            Script("U U w10 U U D D w15") + "dump\n");
-        var gs = World();
+            Keys("U U w10 U U D D w15") + "dump\n");
+        var gs = State();
         Assert.Equal(new[] { "beach" }, gs.levelcompleted);
         Assert.Equal(1, gs.sausagescooked);
         Assert.True(gs.overworld);
@@ -92,8 +52,8 @@ public class ProgressTests : IDisposable
         string output = Play("ProfileSelect", "wait 0.3\npress Space\nwait 3.5\ndump\n");
         Assert.Contains("text SlotSelect/Slots/Slot2_selected/Slot2_d/sausagecount: 001\n", output);
         Assert.Contains("scene WorldExplore\n", output);
-        Assert.Equal(new[] { "beach" }, World().levelcompleted);
-        Assert.Equal(new Coord(0, -2, 0), World().player.pos);
+        Assert.Equal(new[] { "beach" }, State().levelcompleted);
+        Assert.Equal(new Coord(0, -2, 0), State().player.pos);
         Assert.Null(GameObject.Find("Suicide"));
         // The temple's coffin uses the temple prefab.
         Assert.Contains("SausageCoffintemple_2 (-3.5, 0, 0.5) material SausageCoffinTemple\n", output);
@@ -107,7 +67,7 @@ public class ProgressTests : IDisposable
 
         Play("WorldExplore", "wait 1\npress Escape\nwait 0.3\npress Space\nwait 0.5\n");
         Assert.Null(GameObject.Find("EscMenu"));
-        Assert.Equal(2, World().levelcompleted.Count);
+        Assert.Equal(2, State().levelcompleted.Count);
 
         // Load: newest first; down to the older one and load it.
         string output = Play("WorldExplore", "wait 1\npress Escape\nwait 0.3\npress DownArrow\npress Space\nwait 0.3\n" +
@@ -116,7 +76,7 @@ public class ProgressTests : IDisposable
             "text EscMenu/LoadGame/Panel4/Count: 001\ntext EscMenu/LoadGame/Panel4/Island: Sandy Shore\n", output);
         Assert.Contains("Panel3/Island: Sandy Shore\n", output.Substring(output.IndexOf("Panel4/Island")));
         Assert.Contains("1700000000_1_beach.sav\nscene WorldExplore\n", output);
-        Assert.Equal(new[] { "beach" }, World().levelcompleted);
+        Assert.Equal(new[] { "beach" }, State().levelcompleted);
 
         output = Play("WorldExplore", "wait 1\npress Escape\nwait 0.3\npress UpArrow\npress Space\nwait 1.5\n");
         Assert.Contains("scene TitleScreen\n", output);
@@ -126,7 +86,7 @@ public class ProgressTests : IDisposable
     public void EveryIslandDoneAndTheWorldCookedTheEndingLeadsToTheCredits()
     {
         WriteSave(1700000000, 5, "orchard", SaveAfter(Beach + "DDRRRRRRLLL LLULLLLLRR RRDDDDRLDDDRRRUULLUUU"));
-        string output = Play("WorldExplore", Script("w1 R D D R w6 L D D D R R R U U L L U U U U U L L L L L " +
+        string output = Play("WorldExplore", Keys("w1 R D D R w6 L D D D R R R U U L L U U U U U L L L L L " +
             "R R R R U R R R R R R L L L L L U U U U U w6 D D D D w80"));
         Assert.Contains("scene CreditsScene\n", output);
     }
@@ -134,8 +94,8 @@ public class ProgressTests : IDisposable
     [Fact]
     public void LeavingAnUnsolvedIslandCompletesAndSavesNothing()
     {
-        Play("WorldExplore", Script("w1 U U w10 U") + "press Escape\nwait 12\n");
-        var gs = World();
+        Play("WorldExplore", Keys("w1 U U w10 U") + "press Escape\nwait 12\n");
+        var gs = State();
         Assert.True(gs.overworld);
         Assert.Empty(gs.levelcompleted);
         Assert.NotNull(GameObject.Find("SausageCoffinbeach_0"));
@@ -147,8 +107,8 @@ public class ProgressTests : IDisposable
     {
         WriteSave(1700000000, 1, "beach", SaveAfter(Beach));
         // Roll the beach's world copy onto the hot grill, then drag it along the grill with the fork.
-        string output = Play("WorldExplore", Script("w1 U w8 R R R U U U L L L w1"));
+        string output = Play("WorldExplore", Keys("w1 U w8 R R R U U U L L L w1"));
         Assert.Contains("text UI/ScreenText/Text: A sausage is burnt\\n\\nR to Restart", output);
-        Assert.Equal("A sausage is burnt", World().Lost());
+        Assert.Equal("A sausage is burnt", State().Lost());
     }
 }

@@ -4,41 +4,14 @@ using UnityEngine;
 using Xunit;
 
 // The jobs of the start issue, each played through the example with an input script.
-public class SceneTests : IDisposable
+public class SceneTests : GameTest
 {
-    readonly string dir;
-
     public SceneTests()
     {
-        dir = Path.Combine(Path.GetTempPath(), "scenetests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        Environment.SetEnvironmentVariable("PLAYERPREFS_PATH", Path.Combine(dir, "prefs.txt"));
-        SaveGame.PersistentDataPath = Path.Combine(dir, "saves");
-        Directory.SetCurrentDirectory(Root());
         Rewired.ReInput.DetachJoystick();
         JoyInput.rumble_enabled = true;
         Rumbler.Stop();
         Screen.SetResolution(1920, 1080, true);
-    }
-
-    public void Dispose()
-    {
-        Directory.Delete(dir, true);
-    }
-
-    // The folder that holds Assets/, above the test's own folder.
-    static string Root()
-    {
-        string d = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(d, "Assets"))) d = Path.GetDirectoryName(d);
-        return d;
-    }
-
-    static string Play(string scene, string script)
-    {
-        var output = new StringWriter();
-        Example.Run(scene, new StringReader(script), output);
-        return output.ToString().Replace("\r\n", "\n");
     }
 
     [Fact]
