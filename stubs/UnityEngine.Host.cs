@@ -489,7 +489,6 @@ namespace UnityEngine
     {
         public static void Log(object message) { Host.log(message == null ? "Null" : message.ToString()); }
         public static void LogError(object message) { Host.log(message == null ? "Null" : message.ToString()); }
-        public static void LogWarning(object message) { Host.log(message == null ? "Null" : message.ToString()); }
         public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f) { }
         public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f) { }
     }
