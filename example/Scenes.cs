@@ -83,9 +83,9 @@ public static partial class Scenes
         return go;
     }
 
-    static TextMesh Text(string name, GameObject parent, string text = "")
+    static TextMesh Text(string name, GameObject parent)
     {
-        return Text(name, parent, Vector3.zero, text);
+        return Text(name, parent, Vector3.zero);
     }
 
     static TextMesh Text(string name, GameObject parent, Vector3 localpos, string text = "")

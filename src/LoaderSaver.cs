@@ -45,6 +45,8 @@ public class LoaderSaver : MonoBehaviour
     void Update()
     {
         var gs = game.gamestate;
+        // An undo can take a completion back; finishing that island again saves again.
+        savedcount = System.Math.Min(savedcount, gs.levelcompleted.Count);
         if (gs.levelcompleted.Count > savedcount && gs.overworld && !gs.Moving())
         {
             savedcount = gs.levelcompleted.Count;

@@ -10,9 +10,9 @@ public class MusicPlayer : MonoBehaviour
     [HideInInspector] public int seedstr;
     [HideInInspector] public int curplaying;
     [HideInInspector] public float quiettime;
-    public float notelength = 0.25f;
-    public float basefrequency = 220f;
-    public int melodylength = 16;
+    const float notelength = 0.25f;
+    const float basefrequency = 220f;
+    const int melodylength = 16;
 
     // Semitones above the base note; a rest is -1.
     static readonly int[] scale = { 0, 2, 4, 7, 9, 12, 14, 16 };

@@ -316,7 +316,6 @@ namespace UnityEngine
             foreach (AnimationState s in states) Stop(s);
             queued.Clear();
         }
-        public void Stop(string name) { AnimationState st = this[name]; if (st != null) Stop(st); }
         static void Stop(AnimationState s) { s.enabled = false; s.time = 0f; }
         public bool IsPlaying(string name) { AnimationState st = this[name]; return st != null && st.enabled; }
         public bool isPlaying { get { return states.Exists(s => s.enabled); } }
