@@ -207,7 +207,7 @@ public class GameState
                 case "displayname": displayname = value; break;
                 case "exit":
                     string[] x = value.Split(',');
-                    exitPos = new Coord(ParseUtils.IntParseFast(x[0]), ParseUtils.IntParseFast(x[1]), ParseUtils.IntParseFast(x[2]));
+                    exitPos = ParseCoord(x, 0);
                     exitDir = ParseDirection(x[3]);
                     break;
             }
@@ -257,7 +257,7 @@ public class GameState
                 case "rot": e.rot = ParseUtils.IntParseFast(v); break;
                 case "pivot": e.pivot = v == "1"; break;
                 case "ext": e.extended = v == "1"; break;
-                case "stuck": stuck[e] = ParseCoord(("x," + v).Split(','), 1); break;
+                case "stuck": stuck[e] = ParseCoord(v.Split(','), 0); break;
             }
         }
         Add(e);
@@ -563,11 +563,12 @@ public class GameState
     {
         if (pushestotry != 0) return string.Empty;
         if (player != null && player.pos.z <= -2) return "You fell into the sea";
-        foreach (Entity s in LiveSausages())
+        var live = LiveSausages();
+        foreach (Entity s in live)
         {
             if (s.pos.z <= -2) return "A sausage fell into the sea";
         }
-        foreach (Entity s in LiveSausages())
+        foreach (Entity s in live)
         {
             for (int i = 0; i < 4; i++)
             {
@@ -678,36 +679,39 @@ public class GameState
         return 13 + b.tileset % 8;
     }
 
-    Movement Move(Entity e, Movement.MType type, Direction d)
+    /// <summary>
+    /// Starts a move of e of the given type, ending facing to.
+    /// </summary>
+    Movement Start(Entity e, Movement.MType type, Direction to)
     {
         var m = new Movement(e, type);
-        m.direction = d;
-        m.translation = d != Direction.None;
-        m.to = e.direction;
+        m.to = to;
         movements.Add(m);
         e.movement = m;
+        return m;
+    }
+
+    Movement Move(Entity e, Movement.MType type, Direction d)
+    {
+        Movement m = Start(e, type, e.direction);
+        m.direction = d;
+        m.translation = d != Direction.None;
         // A fork stuck in a sausage goes with it.
         if (fork != null && fork.stuckto == e.id && e.type == EntType.sausage)
         {
-            var fm = new Movement(fork, type);
+            Movement fm = Start(fork, type, fork.direction);
             fm.direction = d;
             fm.translation = m.translation;
-            fm.to = fork.direction;
-            movements.Add(fm);
-            fork.movement = fm;
         }
         return m;
     }
 
     Movement Turn(Entity e, Movement.MType type, Direction to, bool left)
     {
-        var m = new Movement(e, type);
+        Movement m = Start(e, type, to);
         m.rotation = true;
         m.direction = to;
-        m.to = to;
         m.left = left;
-        movements.Add(m);
-        e.movement = m;
         return m;
     }
 
@@ -791,20 +795,8 @@ public class GameState
         if (petals.Count == 0) return false;
         // A shaken tree sheds its petals: nothing moves, but it takes a tick, since Game shows
         // the effects of ticks.
-        var m = new Movement(player, Movement.MType.NoCanDo);
-        m.to = player.direction;
-        movements.Add(m);
-        player.movement = m;
+        Start(player, Movement.MType.NoCanDo, player.direction);
         return true;
-    }
-
-    void Chasm()
-    {
-        var m = new Movement(player, Movement.MType.Surprise_Chasm);
-        m.to = player.direction;
-        m.direction = Direction.None;
-        movements.Add(m);
-        player.movement = m;
     }
 
     bool WalkForward(Direction d)
@@ -816,10 +808,7 @@ public class GameState
         {
             // The lost fork lies just below, in a sausage that fell: the player takes it back.
             forkreturn = 2;
-            var km = new Movement(player, Movement.MType.ForwardPedal);
-            km.to = d;
-            movements.Add(km);
-            player.movement = km;
+            Start(player, Movement.MType.ForwardPedal, d);
             return true;
         }
         Entity block = Solid(t, player);
@@ -831,10 +820,7 @@ public class GameState
                 player.stuckto = block.id;
                 attachforksfx = true;
                 regenfork = true;
-                var tm = new Movement(player, Movement.MType.ForwardPedal);
-                tm.to = d;
-                movements.Add(tm);
-                player.movement = tm;
+                Start(player, Movement.MType.ForwardPedal, d);
                 return true;
             }
             Shake(block);
@@ -842,7 +828,7 @@ public class GameState
         }
         if (!HasFloor(t, player))
         {
-            Chasm();
+            Start(player, Movement.MType.Surprise_Chasm, player.direction);
             return true;
         }
         var pushed = new List<Entity>();
@@ -883,7 +869,7 @@ public class GameState
         }
         if (!HasFloor(b, player))
         {
-            Chasm();
+            Start(player, Movement.MType.Surprise_Chasm, player.direction);
             return true;
         }
         Move(player, Movement.MType.Backpedal, d);
@@ -1071,12 +1057,9 @@ public class GameState
         foreach (Entity e in new Entity[] { s, fork })
         {
             if (e == null || (e == fork && fork.stuckto != s.id)) continue;
-            var m = new Movement(e, Movement.MType.Pivot);
+            Movement m = Start(e, Movement.MType.Pivot, to);
             m.pivot = true;
             m.direction = d;
-            m.to = to;
-            movements.Add(m);
-            e.movement = m;
         }
     }
 
@@ -1320,10 +1303,17 @@ public class GameState
             if (overworld && s.level.Length == 0 && wasraw && s.cookdata != 0)
             {
                 // The first world sausage to start cooking.
-                bool first = !entities.Any(o => o != s && o.type == EntType.sausage && o.level.Length == 0 && o.cookdata != 0);
-                if (first) shoulddespawnstarts = true;
+                if (!WorldSausageCooking(s)) shoulddespawnstarts = true;
             }
         }
+    }
+
+    /// <summary>
+    /// A world sausage other than except has started cooking.
+    /// </summary>
+    bool WorldSausageCooking(Entity except)
+    {
+        return entities.Any(e => e != except && e.type == EntType.sausage && e.level.Length == 0 && e.cookdata != 0);
     }
 
     // ---------------------------------------------------------------- islands
@@ -1345,7 +1335,7 @@ public class GameState
     void CheckEnter(Movement pm)
     {
         if (pm == null || pm.mtype != Movement.MType.WalkForward || metagame == null || player.Laden()) return;
-        if (entities.Any(e => e.type == EntType.sausage && e.level.Length == 0 && e.cookdata != 0)) return;
+        if (WorldSausageCooking(null)) return;
         foreach (var kv in metagame.playerpositions)
         {
             Entity isl = Island(kv.Key);
@@ -1470,16 +1460,26 @@ public class GameState
     }
 
     /// <summary>
-    /// The entered island's sausages come alive.
+    /// Copies of the sausages of island isl's level, at their cells in the world.
     /// </summary>
-    void SpawnLevel()
+    IEnumerable<Entity> LevelSausages(Entity isl)
     {
-        Entity isl = Island(pushtargetlevel);
-        foreach (Entity s in metagame.islands[pushtargetlevel].dynamicentities)
+        foreach (Entity s in metagame.islands[isl.dat].dynamicentities)
         {
             if (s.type != EntType.sausage) continue;
             Entity c = s.Copy();
             c.pos = s.pos + isl.pos;
+            yield return c;
+        }
+    }
+
+    /// <summary>
+    /// The entered island's sausages come alive.
+    /// </summary>
+    void SpawnLevel()
+    {
+        foreach (Entity c in LevelSausages(Island(pushtargetlevel)))
+        {
             c.level = pushtargetlevel;
             Add(c);
         }
@@ -1495,11 +1495,8 @@ public class GameState
     {
         returning = false;
         Entity isl = Island(pushtargetlevel);
-        foreach (Entity s in metagame.islands[pushtargetlevel].dynamicentities)
+        foreach (Entity c in LevelSausages(isl))
         {
-            if (s.type != EntType.sausage) continue;
-            Entity c = s.Copy();
-            c.pos = s.pos + isl.pos;
             c.level = string.Empty;
             c.cookdata = 0;
             if (Solid(c.pos, null) != null || Solid(c.pos + c.direction, null) != null) continue;

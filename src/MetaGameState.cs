@@ -17,14 +17,14 @@ public class MetaGameState
     public Coord startpos;
 
     /// <summary>
-    /// Reads the world file at path (relative to the folder holding Assets). makeworld also builds
-    /// gamestate: each island at its offset and the player at startpos facing North.
+    /// Reads the world file at path (relative to the current directory, the folder holding Assets).
+    /// makeworld also builds gamestate: each island at its offset and the player at startpos facing
+    /// North.
     /// </summary>
     public static MetaGameState LoadFromPath(string path, bool editor, bool makeworld)
     {
         var meta = new MetaGameState();
-        string full = File.Exists(path) ? path : UnityEngine.Host.AssetPath(path);
-        meta.Parse(File.ReadAllText(full));
+        meta.Parse(File.ReadAllText(path));
         if (makeworld) meta.gamestate = GameState.Load(meta.WorldText(), meta, editor);
         return meta;
     }

@@ -3,7 +3,8 @@ using System.IO;
 using UnityEngine;
 
 // What the tests that play the game share: a temporary folder for the prefs and the saves, the
-// folder holding Assets/ as the current directory, and input scripts played through the example.
+// folder holding Assets/ as the current directory, input scripts played through the example, and
+// keys played on a GameState alone as Game drives it.
 public abstract class GameTest : IDisposable
 {
     readonly string dir;
@@ -51,5 +52,25 @@ public abstract class GameTest : IDisposable
     protected static GameState State()
     {
         return UnityEngine.Object.FindObjectOfType<Game>().gamestate;
+    }
+
+    protected static MetaGameState World()
+    {
+        return MetaGameState.LoadFromPath("Assets/Generated/Merged/merged", false, true);
+    }
+
+    // ProcessInput, then ContinueAutomatic until nothing moves; true when the input was claimed.
+    protected static bool Press(GameState gs, Direction d)
+    {
+        bool claimed = gs.ProcessInput(d);
+        for (int i = 0; i < 100 && gs.Moving(); i++) gs.ContinueAutomatic();
+        return claimed;
+    }
+
+    // Letters U D L R pressed in turn (spaces ignored).
+    protected static void Keys(GameState gs, string keys)
+    {
+        foreach (char k in keys.Replace(" ", ""))
+            Press(gs, k == 'U' ? Direction.North : k == 'D' ? Direction.South : k == 'L' ? Direction.West : Direction.East);
     }
 }

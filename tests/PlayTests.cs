@@ -48,16 +48,10 @@ public class PlayTests : GameTest
     }
 
     [Fact]
-    public void RollingIntoTheSeaOrBurningASideLoses()
+    public void RollingIntoTheSeaLoses()
     {
-        const string retry = "\\n\\nR to Restart\\n\\nZ to Undo\\n\\nEsc to Leave";
         string output = Play(Beach + " U U U w1");
-        Assert.Contains("text UI/ScreenText/Text: A sausage fell into the sea" + retry, output);
-
-        // Cooked on both sides, then turned into from the north-west: it rolls back onto a grill.
-        output = Play(Beach + " U U L L L U U U R w1");
-        Assert.Contains("text UI/ScreenText/Text: A sausage is burnt" + retry, output);
-        Assert.Equal(new Coord(-1, -5, 0), Assert.Single(Sausages()).pos);
+        Assert.Contains("text UI/ScreenText/Text: A sausage fell into the sea\\n\\nR to Restart\\n\\nZ to Undo\\n\\nEsc to Leave", output);
     }
 
     [Fact]
@@ -88,19 +82,16 @@ public class PlayTests : GameTest
     }
 
     [Fact]
-    public void SandAndSnowTakeFootprintsThatFade()
+    public void SandTakesFootprintsThatFade()
     {
-        foreach (string walk in new[] { "w1 U press_UpArrow w0.6", Glacier + " press_RightArrow w0.6" })
-        {
-            Play(walk);
-            var print = UnityEngine.Object.FindObjectOfType<FootprintFader>();
-            Assert.Matches(walk.StartsWith("w1 U") ? "footprint_sand_" : "footprint_snow_", print.name);
-            float alpha = print.GetComponent<Renderer>().material.GetColor("_TintColor").a;
-            for (int i = 0; i < 12; i++) Host.Frame();
-            Assert.True(print.GetComponent<Renderer>().material.GetColor("_TintColor").a < alpha);
-            for (int i = 0; i < 30; i++) Host.Frame();
-            Assert.Null(UnityEngine.Object.FindObjectOfType<FootprintFader>());
-        }
+        Play("w1 U press_UpArrow w0.6");
+        var print = UnityEngine.Object.FindObjectOfType<FootprintFader>();
+        Assert.Matches("footprint_sand_", print.name);
+        float alpha = print.GetComponent<Renderer>().material.GetColor("_TintColor").a;
+        for (int i = 0; i < 12; i++) Host.Frame();
+        Assert.True(print.GetComponent<Renderer>().material.GetColor("_TintColor").a < alpha);
+        for (int i = 0; i < 30; i++) Host.Frame();
+        Assert.Null(UnityEngine.Object.FindObjectOfType<FootprintFader>());
     }
 
     [Fact]

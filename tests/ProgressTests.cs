@@ -11,12 +11,8 @@ public class ProgressTests : GameTest
     // A save of the world after the given islands' key scripts, played on the state alone.
     static string SaveAfter(string keys)
     {
-        var gs = MetaGameState.LoadFromPath("Assets/Generated/Merged/merged", false, true).gamestate;
-        foreach (char k in keys.Replace(" ", ""))
-        {
-            gs.ProcessInput(k == 'U' ? Direction.North : k == 'D' ? Direction.South : k == 'L' ? Direction.West : Direction.East);
-            for (int i = 0; i < 100 && gs.Moving(); i++) gs.ContinueAutomatic();
-        }
+        var gs = World().gamestate;
+        Keys(gs, keys);
         return gs.Save();
     }
 

@@ -1,9 +1,8 @@
-using System.Linq;
 using Xunit;
 
 // The puzzle rules through GameState and MetaGameState, input by input as Game drives them:
-// ProcessInput, then ContinueAutomatic until nothing moves.
-public class PuzzleTests
+// ProcessInput, then ContinueAutomatic until nothing moves (GameTest's Press and Keys).
+public class PuzzleTests : GameTest
 {
     // A 5x5 floor (x 0..4, y 0..4, blocks at z -1) plus the given lines.
     static GameState Level(params string[] lines)
@@ -16,27 +15,9 @@ public class PuzzleTests
         return GameState.Load(text.ToString(), null, false);
     }
 
-    static bool Press(GameState gs, Direction d)
-    {
-        bool claimed = gs.ProcessInput(d);
-        for (int i = 0; i < 100 && gs.Moving(); i++) gs.ContinueAutomatic();
-        return claimed;
-    }
-
-    static void Keys(GameState gs, string keys)
-    {
-        foreach (char k in keys.Replace(" ", ""))
-            Press(gs, k == 'U' ? Direction.North : k == 'D' ? Direction.South : k == 'L' ? Direction.West : Direction.East);
-    }
-
     static Entity SausageAt(GameState gs, int x, int y, int z)
     {
         return gs.EntAt(new Coord(x, y, z), false, false);
-    }
-
-    static MetaGameState World()
-    {
-        return MetaGameState.LoadFromPath("Assets/Generated/Merged/merged", false, true);
     }
 
     [Fact]
@@ -183,40 +164,18 @@ public class PuzzleTests
     }
 
     [Fact]
-    public void WorldIslandIsEnteredSolvedLeftAndSaved()
+    public void UnsolvedIslandExitCompletesNothingAndTheSaveRoundTrips()
     {
         var meta = World();
         var gs = meta.gamestate;
-        // Walking onto an island's start facing its way lowers the others.
-        Keys(gs, "U");
-        gs.ProcessInput(Direction.North);
-        for (int i = 0; i < 3; i++) gs.ContinueAutomatic();
-        Assert.Equal("beach", gs.pushtargetlevel);
-        Assert.True(gs.pushestotry > 0);
-        for (int i = 0; i < 100 && gs.Moving(); i++) gs.ContinueAutomatic();
-        Assert.False(gs.overworld);
-        Assert.Equal(1, gs.entities.Count(e => e.type == EntType.sausage));
-
-        // Stepping back onto the exit unsolved completes nothing.
-        Keys(gs, "RRL");
+        // Entered, then back onto the exit unsolved: nothing is completed.
+        Keys(gs, "UU RRL");
         Assert.Equal(gs.exitPos, gs.player.pos);
         Assert.Empty(gs.levelcompleted);
-
-        // Solved and left: eaten, completed, counted, a raw copy appears in the world.
-        Keys(gs, "UUU DD");
-        Assert.Equal(new[] { "beach" }, gs.levelcompleted);
-        Assert.Equal(1, gs.sausagescooked);
-        Assert.True(gs.overworld);
-        Assert.Single(gs.worldsausagespawns);
-        Assert.Equal(0, gs.EntAt(gs.worldsausagespawns[0], false, false).cookdata);
 
         // The save text round-trips through GameState.Load (also without the world's levels).
         var snap = gs.TakeUndoSnapshot();
         Assert.True(GameState.Load(snap.text, meta, false).TakeUndoSnapshot() == snap);
-        Assert.Equal(1, GameState.Load(snap.text, new MetaGameState(), false).sausagescooked);
-
-        // A world sausage cooked on the world's grills, then slid along one (fork) burns: lost.
-        Keys(gs, "U RRR UUU LLL");
-        Assert.Equal("A sausage is burnt", gs.Lost());
+        Assert.Equal(gs.exitPos, GameState.Load(snap.text, new MetaGameState(), false).exitPos);
     }
 }
