@@ -6,7 +6,7 @@ using UnityEngine;
 /// Sits beside the Game on the Level object and starts the game. In Awake it hands the Game the
 /// state: the save picked in the escape menu, else the slot's newest save, else a new world. Once
 /// the Game has started (it comes first on the object) it draws it. Each newly completed island
-/// is saved to the slot once the world is at rest again.
+/// is saved to the slot once the world is at rest again, and the Suicide objects go.
 /// </summary>
 public class LoaderSaver : MonoBehaviour
 {
@@ -51,6 +51,7 @@ public class LoaderSaver : MonoBehaviour
         {
             savedcount = gs.levelcompleted.Count;
             SaveGame.SaveToSlot(gs.Save(), gs.sausagescooked, gs.levelcompleted.Last());
+            foreach (Suicide s in FindObjectsOfType(typeof(Suicide))) { s.KillMe(); }
         }
     }
 

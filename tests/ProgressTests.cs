@@ -38,6 +38,7 @@ public class ProgressTests : GameTest
         Assert.Contains("dump models/sausage/zCylinder2 (-0.5, 0, 3.5) material sausage (Instance) _Cook0=0", output);
         Assert.DoesNotContain("SausageCoffinbeach", output);
         Assert.Single(Directory.GetFiles(SaveGame.SlotPath(1), "*_1_beach.sav"));
+        Assert.Null(GameObject.Find("Suicide"));
     }
 
     [Fact]
