@@ -23,7 +23,7 @@ public class AutoFade : MonoBehaviour{
 			gameObject.transform.position = new Vector3(0.5f, 0.5f, 1000);
 			gameObject.GetComponent<GUITexture>().texture = fadeTexture;
 			// perform fade in
-			StartCoroutine(FadeOut(1, false));
+			StartCoroutine(FadeOut(1, true));
 		}
 	}
 	
@@ -95,6 +95,8 @@ public class AutoFade : MonoBehaviour{
 	
 	IEnumerator FadeOut(float fadeLength, bool destroyTexture){
 		AudioSource[] sounds = FindObjectsOfType(typeof(AudioSource)) as AudioSource[];
+		float[] initvols = new float[sounds.Length];
+		for(int i=0; i<initvols.Length; i++) initvols[i]=sounds[i].volume;
 		var myColor = Color.black;
 		float time = 0;
 		while(time < fadeLength){
@@ -104,10 +106,10 @@ public class AutoFade : MonoBehaviour{
 			// is the only length Awake passes.
 			myColor.a = Mathf.InverseLerp(fadeLength, 0, time/fadeLength);
 			GetComponent<GUITexture>().color = myColor;
-			foreach(AudioSource sound in sounds) {
-				// Volume only ever goes down here; a source already quieter than the overlay alpha
-				// is left alone.
-				if(sound != null) sound.volume = Mathf.Min(myColor.a, sound.volume);
+			for(int i=0; i<sounds.Length; i++){
+				// Sound rises from silence as the overlay clears.
+				var sound = sounds[i];
+				if(sound != null) sound.volume = (1 - myColor.a) * initvols[i];
 			}
 		
 			yield return null;
@@ -116,6 +118,9 @@ public class AutoFade : MonoBehaviour{
 		myColor = GetComponent<GUITexture>().color;
 		myColor.a = 0f;
 		GetComponent<GUITexture>().color = myColor;
+		for(int i=0; i<sounds.Length; i++){
+			if(sounds[i] != null) sounds[i].volume = initvols[i];
+		}
 	
 		yield return null;
 		
@@ -130,6 +135,8 @@ public class AutoFade : MonoBehaviour{
 		// Sources are gathered before loading, so only the old scene's sounds fade out; destroyed
 		// ones are skipped by the null check.
 		AudioSource[] sounds = FindObjectsOfType(typeof(AudioSource)) as AudioSource[];
+		float[] oldvols = new float[sounds.Length];
+		for(int i=0; i<oldvols.Length; i++) oldvols[i]=sounds[i].volume;
 		var myColor = GetComponent<GUITexture>().color;
 		
 		myColor.a = 0f;
@@ -141,7 +148,7 @@ public class AutoFade : MonoBehaviour{
 			myColor = GetComponent<GUITexture>().color;
 			myColor.a = Mathf.InverseLerp(0, fadeLength, time);
 			foreach(AudioSource sound in sounds) {
-				if(sound != null) sound.volume = Mathf.Min(myColor.a, sound.volume);
+				if(sound != null) sound.volume = Mathf.Min(1 - myColor.a, sound.volume);
 			}
 			
 			GetComponent<GUITexture>().color = myColor;
@@ -160,6 +167,9 @@ public class AutoFade : MonoBehaviour{
 			Application.LoadLevel(level);
 		}
 		yield return null;
+		for(int i=0; i<sounds.Length; i++){
+			if(sounds[i] != null) sounds[i].volume = oldvols[i];
+		}
 		
 		
 		// get initial volumes
@@ -173,7 +183,7 @@ public class AutoFade : MonoBehaviour{
 		while(time < fadeLength){
 			time += Time.deltaTime;
 			myColor = GetComponent<GUITexture>().color;
-			myColor.a = Mathf.InverseLerp(fadeLength, 0, time/fadeLength);
+			myColor.a = Mathf.InverseLerp(fadeLength, 0, time);
 			GetComponent<GUITexture>().color = myColor;
 			for(int i=0; i<sounds2.Length; i++){
 				var sound = sounds2[i];

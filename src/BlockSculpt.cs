@@ -204,6 +204,7 @@ public static class BlockSculpt
 						return true;
 					cur += d2;
 				}
+				cur -= dimy * d2;
 				cur += d1;
 			}
 			return false;

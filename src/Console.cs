@@ -113,8 +113,7 @@ public class Console : MonoBehaviour {
         // over.
         answerset.Clear();
         moodset.Clear();
-        // Keywords are matched in lower case; the ":D" and "D:" checks can never match after this
-        // lowering.
+        // Keywords are matched in lower case, the ":D" and "D:" emoticons as ":d" and "d:".
         response = response.ToLowerInvariant();
         if (response == "cls" || response == "clear") {
             display.Clear();
@@ -136,7 +135,7 @@ public class Console : MonoBehaviour {
         }
         if (currentbranch == "feelfrustrated") {
             if (response.Contains("yes") || response.Contains("yeah") || response.Contains("yip") ||
-                response.Contains("yea") || response.Contains("yah") || response.Contains(":D") || response.Contains(":)") || 
+                response.Contains("yea") || response.Contains("yah") || response.Contains(":d") || response.Contains(":)") || 
                 response.Contains("sometimes") || response.Contains("maybe")) {
                 answerset.Add("If you weren't ever frustrated, what might you do right now that you aren't doing?");
                 moodset.Add(string.Empty);
@@ -145,21 +144,21 @@ public class Console : MonoBehaviour {
             // "banana"; one reply can fire both yes and no paths.
             if (response.Contains("no") || response.Contains("nah") || response.Contains("nope") ||
                 response.Contains("na") || response.Contains("not") || response.Contains(":(") ||
-                response.Contains("D:")) {
+                response.Contains("d:")) {
                 answerset.Add("What do you do in everyday life to prevent yourself being frustrated that you aren't doing in this level?");
                 moodset.Add(string.Empty);
             }
         }
         if (currentbranch == "feelsad") {
             if (response.Contains("yes") || response.Contains("yeah") || response.Contains("yip") ||
-                response.Contains("yea") || response.Contains("yah") || response.Contains(":D") || response.Contains(":)") || 
+                response.Contains("yea") || response.Contains("yah") || response.Contains(":d") || response.Contains(":)") || 
                 response.Contains("sometimes") || response.Contains("maybe")) {
                 answerset.Add("What could you have done earlier that might have made things different now?");
                 moodset.Add(string.Empty);
             }
             if (response.Contains("no") || response.Contains("nah") || response.Contains("nope") ||
                 response.Contains("na") || response.Contains("not") || response.Contains(":(") ||
-                response.Contains("D:")) {
+                response.Contains("d:")) {
                 answerset.Add("What are you doing in your life that you're not following through on in the game?");
                 moodset.Add(string.Empty);
             }
@@ -167,7 +166,7 @@ public class Console : MonoBehaviour {
 
         if (currentbranch == "hint") {
             if (response.Contains("yes") || response.Contains("yeah") || response.Contains("yip") ||
-                response.Contains("yea") || response.Contains("yah") || response.Contains(":D") || response.Contains(":)") || 
+                response.Contains("yea") || response.Contains("yah") || response.Contains(":d") || response.Contains(":)") || 
                 response.Contains("please")) {
                 // Choosing this reply keeps the "hint" branch, so the player can be asked to
                 // confirm again and again.
@@ -177,7 +176,7 @@ public class Console : MonoBehaviour {
             }
             if (response.Contains("no") || response.Contains("nah") || response.Contains("nope") ||
                 response.Contains("na") || response.Contains("not") || response.Contains(":(") ||
-                response.Contains("D:")) {
+                response.Contains("d:")) {
                 answerset.Add("Ah, ok.");
                 moodset.Add(string.Empty);
             }
@@ -185,14 +184,14 @@ public class Console : MonoBehaviour {
         if (currentbranch == "easiestlevel") {
             if (response.Contains("no") || response.Contains("nah") || response.Contains("nope") ||
                 response.Contains("na") || response.Contains("not") || response.Contains(":(") ||
-                response.Contains("D:")) {
+                response.Contains("d:")) {
                 answerset.Add("How might other people try to solve this level?");
                 moodset.Add(string.Empty);
             }
         }
         if (currentbranch == "cantsure") {
             if (response.Contains("yes") || response.Contains("yeah") || response.Contains("yip") ||
-                response.Contains("yea") || response.Contains("yah") || response.Contains(":D") || response.Contains(":)") ) {
+                response.Contains("yea") || response.Contains("yah") || response.Contains(":d") || response.Contains(":)") ) {
                 answerset.Add("That's interesting.");
                 moodset.Add(string.Empty);
                 answerset.Add("It's good to be sure about things.");
@@ -200,7 +199,7 @@ public class Console : MonoBehaviour {
             }
             if (response.Contains("no") || response.Contains("nah") || response.Contains("nope") ||
                 response.Contains("na") || response.Contains("not") || response.Contains(":(") ||
-                response.Contains("D:")) {
+                response.Contains("d:")) {
                 answerset.Add("What would you need to do to be sure?");
                 moodset.Add(string.Empty);
             }
@@ -208,7 +207,7 @@ public class Console : MonoBehaviour {
 
         // This generic yes check also runs inside the branches above, adding to the same pool.
         if (response.Contains("yes") || response.Contains("yeah") || response.Contains("yip") ||
-                response.Contains("yea") || response.Contains("yah") || response.Contains(":D") || response.Contains(":)")) {
+                response.Contains("yea") || response.Contains("yah") || response.Contains(":d") || response.Contains(":)")) {
             answerset.Add("You seem quite positive.");
             moodset.Add(string.Empty);
             answerset.Add("It's good to be sure about things.");
@@ -368,6 +367,8 @@ public class Console : MonoBehaviour {
             question =string.Empty;
             // Deactivating hides the console; OnEnable later redraws the kept text when it is
             // shown again.
+            // A fresh input row for when the console is shown again.
+            AddString("_");
             this.gameObject.SetActive(false);
             return;
         }

@@ -13,7 +13,7 @@ public class EndGameScene : MonoBehaviour {
 		// Short delay so the button press that opened this scene does not skip it immediately.
 		if (Time.timeSinceLevelLoad > 0.2f) {
 			if (ReInput.players.GetPlayer(0).GetButtonDown("Escape") ||
-                ReInput.players.GetPlayer(0).GetButton("action"))
+                ReInput.players.GetPlayer(0).GetButtonDown("action"))
             {
 				AutoFade.LoadLevel ("TheEndScene", 0.5f);
 			}

@@ -16,7 +16,7 @@ public class FootprintFader : MonoBehaviour {
         inittime += Time.deltaTime;
         // Alpha falls linearly from the start value to zero over 1.5 s; at 0.75 s an alpha of 0.8
         // becomes 0.4.
-        float a = Mathf.Clamp(initcolor.a * (1.5f-inittime),0,1);
+        float a = Mathf.Clamp(initcolor.a * (1f-inittime/1.5f),0,1);
         GetComponent<Renderer>().material.SetColor("_TintColor", new Color(initcolor.r, initcolor.g, initcolor.b, a));
 	}
 }

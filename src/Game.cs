@@ -2334,7 +2334,7 @@ public class Game : MonoBehaviour
     {
         List<GameObject> attachmentObjects = null;
 
-        if (e.type == EntType.player &&
+        if (e != null && e.type == EntType.player &&
             playergo != null &&
             gamestate.player != null)
         {
@@ -2343,7 +2343,7 @@ public class Game : MonoBehaviour
             playergo.transform.parent = null;
         }
 
-        if (e.type == EntType.fork &&
+        if (e != null && e.type == EntType.fork &&
             forkgo != null)
         {
             // The fork object is kept but hidden while no fork entity exists.
@@ -2401,7 +2401,7 @@ public class Game : MonoBehaviour
             }
         }
 
-        if (Utility.Static(e.type))
+        if (e == null || Utility.Static(e.type))
         {
             for (int i = staticmodels.transform.childCount - 1; i >= 0; i--)
             {
@@ -2664,6 +2664,7 @@ public class Game : MonoBehaviour
         foreach (Entity e in entstuse)
         {
             List<GameObject> attachmentObjects = null;
+            shouldSignalNewMeshGeneration = false;
 
             Vector3 localpos = e.pos.ToVector();
 
@@ -3848,7 +3849,7 @@ public class Game : MonoBehaviour
         if (displaying) { yield break; }
         displaying = true;
         //give up if we're at the end of a temple
-        if (gamestate.pushtargetlevel == string.Empty) { yield break; }
+        if (gamestate.pushtargetlevel == string.Empty) { displaying = false; yield break; }
 
         GameState tisland = gamestate.metagame.islands[gamestate.pushtargetlevel];
         
@@ -4403,7 +4404,7 @@ public class Game : MonoBehaviour
         briefingtextmaterial.SetFloat("_Cutoff", end);
         briefingtextoutlinematerial.SetFloat("_Cutoff", f3to);
         briefingtextmaterial.SetColor("_Color", Color.white);
-        showingbriefing = false;
+        showingbriefing = true;
     }
 
     /// <summary>

@@ -33,7 +33,7 @@ public class Lyrics : MonoBehaviour
         if (t >= offsets[offsets.Length - 1]){
             dots.SetActive(true);
         }else{
-            dots.SetActive(true);
+            dots.SetActive(false);
         }
 
         int minIndex = offsets.Length-1;
@@ -63,11 +63,11 @@ public class Lyrics : MonoBehaviour
             syllables[i].SetActive(!anyHighlighted&&forkID!=i);
             syllables_highlighted[i].SetActive(syllableActive);
             
-            // On a syllable turning on, forks pop to double size and shrink back over about 0.9 s
-            // while the syllable shakes.
+            // On a syllable turning on, forks pop to double size and shrink back over 1 s while the
+            // syllable shakes.
             if (syllableActive && !wasActive)
             {
-                scaletime = 0.9f;
+                scaletime = 0f;
                 iTween.ShakePosition(syllables_highlighted[i], 0.02f * Vector3.one, 0.1f);
             }
         }

@@ -19,6 +19,25 @@ public class SceneTests : GameTest
     {
         string output = Play("IntroBlack", "wait 7\n");
         Assert.Contains("scene IntroBlack\nscene PresentsTextAnim\nscene TitleScreen\n", output);
+
+        // A load fades sound out with the picture; a source kept across it gets its volume back.
+        var kept = new GameObject("kept").AddComponent<AudioSource>();
+        UnityEngine.Object.DontDestroyOnLoad(kept);
+        AutoFade.LoadLevel("OptionsMenu", 0.5f);
+        for (int i = 0; i < 3; i++) Host.Frame();
+        Assert.True(kept.volume > 0.8f);
+        for (int i = 0; i < 90; i++) Host.Frame();
+        Assert.Equal(1f, kept.volume);
+
+        // A scene fader flagged to fade in from black brings sound up from silence.
+        var go = new GameObject("SceneFader");
+        go.SetActive(false);
+        go.AddComponent<AutoFade>().dofadeout = true;
+        go.SetActive(true);
+        for (int i = 0; i < 30; i++) Host.Frame();
+        Assert.InRange(kept.volume, 0.3f, 0.7f);
+        for (int i = 0; i < 60; i++) Host.Frame();
+        Assert.Equal(1f, kept.volume);
     }
 
     [Fact]
@@ -86,13 +105,18 @@ public class SceneTests : GameTest
         Assert.Contains("scene WorldExplore\n", output);
         Assert.DoesNotContain("Exception", output);
         Assert.NotNull(GameObject.Find("player"));
+
+        // A null entity only clears models whose entity is gone.
+        Assert.Null(UnityEngine.Object.FindObjectOfType<Game>().RedrawModel(null));
+        Assert.NotNull(GameObject.Find("player"));
     }
 
     [Fact]
     public void HintConsoleAnswersClearsRollsCreditsAndCloses()
     {
         string output = Play("WorldExplore",
-            "wait 0.5\ntype I am stuck\\n\nwait 0.1\ntype cls\\n\ntype credits\\n\nwait 1\ntype close\\n\nwait 0.1\n");
+            "wait 0.5\ntype I am stuck\nwait 0.1\ntype \\n\nwait 0.1\ntype cls\\n\ntype credits\\n\nwait 1\ntype close\\n\nwait 0.1\n");
+        Assert.Contains("\\nI am stuck_\\n\n", output);
         Assert.Contains("hint system", output);
         Assert.Matches(@"text Console/Text: [^\n]*\\nI am stuck\\n>[^\n]+\\n_\\n\n", output);
         Assert.Contains("text Console/Text: _\\n\n", output);
