@@ -4477,7 +4477,7 @@ public class Game : MonoBehaviour
 
                     briefingtext.gameObject.SetActive(true);
                     var wrappertext = briefingtext.gameObject.transform.GetChild(0).gameObject;
-                    iTween2.Stop(wrappertext);
+                    iTween.Stop(wrappertext);
                     var col = wrappertext.GetComponent<Renderer>().material.color;
                     // The first child's alpha is set to 0.724 here and to 0 when hidden during
                     // undo.
@@ -4501,7 +4501,7 @@ public class Game : MonoBehaviour
                 StopCoroutine("HideBriefingText");
                 briefingtext.gameObject.SetActive(false);
                 var wrappertext = briefingtext.gameObject.transform.GetChild(0).gameObject;
-                iTween2.Stop(wrappertext);
+                iTween.Stop(wrappertext);
                 var col = wrappertext.GetComponent<Renderer>().material.color;
                 wrappertext.GetComponent<Renderer>().material.color = new Color(col.r, col.g, col.b, 0f);
             }

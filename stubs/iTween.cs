@@ -121,6 +121,12 @@ public class iTween : MonoBehaviour
         }
     }
 
+    // Stops the tweens on target.
+    public static void Stop(GameObject target)
+    {
+        Stop(target, 0);
+    }
+
     // Stops the tweens on target, and those on its children too when includechildren is not 0.
     public static void Stop(GameObject target, int includechildren)
     {
@@ -219,14 +225,5 @@ public class iTween : MonoBehaviour
         return new Vector3(amount.x * (float)(rnd.NextDouble() * 2 - 1),
                            amount.y * (float)(rnd.NextDouble() * 2 - 1),
                            amount.z * (float)(rnd.NextDouble() * 2 - 1));
-    }
-}
-
-// The second copy of the tween package. The code only stops its tweens and never starts one, so
-// none is ever running on target and there is nothing to stop.
-public static class iTween2
-{
-    public static void Stop(GameObject target)
-    {
     }
 }
