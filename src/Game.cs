@@ -263,7 +263,7 @@ public class Game : MonoBehaviour
     public float sfxdragvol = 0.05f;
     public float sfxislanddragvol = 0.01f;
 
-    float ticklength = 0.15f;
+    float ticklength = TICKLENGTH;
 
     //the new briefing stuff
     bool showingbriefing;
