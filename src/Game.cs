@@ -398,9 +398,9 @@ public class Game : MonoBehaviour
             Attachment attachment = attachments[i];
             if (!_attachments.ContainsKey(attachment.targetislandname))
             {
-                List<GameObject> _islands = new List<GameObject>();
-                _islands.Add(attachment.gameObject);
-                _attachments[attachment.targetislandname] = _islands;
+                List<GameObject> islandattachments = new List<GameObject>();
+                islandattachments.Add(attachment.gameObject);
+                _attachments[attachment.targetislandname] = islandattachments;
             }
             else
             {
