@@ -711,8 +711,7 @@ public class Game : MonoBehaviour
         }
 
         // Parent the split parts of a level ($__n) to their main island
-        StringDictionary<GameObject>.KeyCollection innergroupkeys = innergroupsbyname.Keys;
-        foreach (string key in innergroupkeys) {
+        foreach (string key in innergroupsbyname.Keys) {
             if (key.Contains("__")) {
                 // For "name__n", the text before the first '_' is taken as the main island. That
                 // main island must have a holder too, or the lookup fails. This assumes main
