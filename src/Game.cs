@@ -716,11 +716,11 @@ public class Game : MonoBehaviour
                 // For "name__n", the text before the first '_' is taken as the main island. That
                 // main island must have a holder too, or the lookup fails. This assumes main
                 // island names contain no '_'.
-                string subisletname = key.Split('_')[0];
-                GameObject isletholder = innergroupsbyname[subisletname];
+                string mainisletname = key.Split('_')[0];
+                GameObject isletholder = innergroupsbyname[mainisletname];
 
-                GameObject subisletmesh = innergroupsbyname[key];
-                subisletmesh.transform.parent   = isletholder.transform;
+                GameObject subisletholder = innergroupsbyname[key];
+                subisletholder.transform.parent   = isletholder.transform;
             }
         }
     }
