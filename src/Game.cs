@@ -501,30 +501,30 @@ public class Game : MonoBehaviour
                 GameObject go;
                 // A temple island draws from the temple pool and others from the regular pool.
                 // Each counter only moves forward within its own pool.
-                int regIndex = (needtemple ? tmplctr : regctr);
-                int regCount = (needtemple ? sausagecoffins_temple.Count : sausagecoffins_regular.Count);
-                List<GameObject> regList = (needtemple ? sausagecoffins_temple : sausagecoffins_regular);
-                List<string> regListParentNames = (needtemple ? sausagecoffins_temple_parentnames : sausagecoffins_regular_parentnames);
+                int poolIndex = (needtemple ? tmplctr : regctr);
+                int poolCount = (needtemple ? sausagecoffins_temple.Count : sausagecoffins_regular.Count);
+                List<GameObject> poolList = (needtemple ? sausagecoffins_temple : sausagecoffins_regular);
+                List<string> poolParentNames = (needtemple ? sausagecoffins_temple_parentnames : sausagecoffins_regular_parentnames);
 
-                if (regIndex < regCount)
+                if (poolIndex < poolCount)
                 {
-                    go = regList[regIndex];
-                    regListParentNames[regIndex] = islandname;
+                    go = poolList[poolIndex];
+                    poolParentNames[poolIndex] = islandname;
 
                     // A pooled slot whose object was destroyed is filled with a new instance.
                     if (go == null)
                     {
                         GameObject coffintemplate = (needtemple ? sausagecoffin_temple_prefab : sausagecoffin_prefab);
                         go = Instantiate(coffintemplate);
-                        regList[regIndex] = go;
+                        poolList[poolIndex] = go;
                     }
                 }
                 else
                 {
                     GameObject coffintemplate = (needtemple ? sausagecoffin_temple_prefab : sausagecoffin_prefab);
                     go = Instantiate(coffintemplate);
-                    regList.Add(go);
-                    regListParentNames.Add(islandname);
+                    poolList.Add(go);
+                    poolParentNames.Add(islandname);
                 }
 
                 go.transform.parent = levelnames[islandname];
