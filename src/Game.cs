@@ -1090,8 +1090,8 @@ public class Game : MonoBehaviour
         {
             for(int ci = 0; ci < sausagecoffins_regular.Count; ci++) {
                 var go = sausagecoffins_regular[ci];
-                var text = sausagecoffins_regular_parentnames[ci];
-                if (text == gamestate.pushtargetlevel || gamestate.LevelCompleted(text))
+                var islandname = sausagecoffins_regular_parentnames[ci];
+                if (islandname == gamestate.pushtargetlevel || gamestate.LevelCompleted(islandname))
                 {
                     go.SetActive(false);
                 }
@@ -1102,8 +1102,8 @@ public class Game : MonoBehaviour
 
             for (int ci = 0; ci < sausagecoffins_temple.Count; ci++) {
                 var go = sausagecoffins_temple[ci];
-                var text = sausagecoffins_temple_parentnames[ci];
-                if (text == gamestate.pushtargetlevel || gamestate.LevelCompleted(text))
+                var islandname = sausagecoffins_temple_parentnames[ci];
+                if (islandname == gamestate.pushtargetlevel || gamestate.LevelCompleted(islandname))
                 {
                     go.SetActive(false);
                 }
@@ -1116,8 +1116,8 @@ public class Game : MonoBehaviour
         {
             for (int ci = 0; ci < sausagecoffins_temple.Count; ci++) {
                 var go = sausagecoffins_temple[ci];
-                var text = sausagecoffins_temple_parentnames[ci];
-                if (gamestate.LevelCompleted(text))
+                var islandname = sausagecoffins_temple_parentnames[ci];
+                if (gamestate.LevelCompleted(islandname))
                 {
                     go.SetActive(false);
                 }
@@ -1127,8 +1127,8 @@ public class Game : MonoBehaviour
             }
             for (int ci = 0; ci < sausagecoffins_regular.Count; ci++) {
                 var go = sausagecoffins_regular[ci];
-                var text = sausagecoffins_regular_parentnames[ci];
-                if (gamestate.LevelCompleted(text))
+                var islandname = sausagecoffins_regular_parentnames[ci];
+                if (gamestate.LevelCompleted(islandname))
                 {
                     go.SetActive(false);
                 }
@@ -1192,14 +1192,14 @@ public class Game : MonoBehaviour
             for(int gi = 0; gi < ghosts.Count; gi++)
             {
                 GameObject go = ghosts[gi];
-                string text = ghostparentnames[gi];
+                string islandname = ghostparentnames[gi];
 
                 var gs = go.GetComponent<GhostScript>();
 
                 var targ = gs.ghostmodel;
-                if (!gamestate.LevelCompleted(text) || text == gamestate.pushtargetlevel)
+                if (!gamestate.LevelCompleted(islandname) || islandname == gamestate.pushtargetlevel)
                 {
-                    if (!targ.activeSelf && text == gamestate.pushtargetlevel && !undoing && !oldIsSigilVisible) {
+                    if (!targ.activeSelf && islandname == gamestate.pushtargetlevel && !undoing && !oldIsSigilVisible) {
                         GameObject source = targ;
                         if (gamestate.exitAttachment != null) {
                             // If the exit is on an attachment, the burst comes from that
@@ -1236,7 +1236,7 @@ public class Game : MonoBehaviour
                         }
                         sigil.transform.parent = modeldict[gamestate.exitAttachment.id].transform.GetChild(0);
                     }
-                    else if (text == gamestate.pushtargetlevel) {
+                    else if (islandname == gamestate.pushtargetlevel) {
                         sigil.transform.parent = targ.transform.parent;
                         // Positioned in the ghost's parent space, then detached, so it stays at
                         // that world pose without following the island.
@@ -1244,7 +1244,7 @@ public class Game : MonoBehaviour
                         sigil.transform.localRotation = Quaternion.identity;
                         sigil.transform.parent = null;
                     }
-                    if (text == gamestate.pushtargetlevel) {
+                    if (islandname == gamestate.pushtargetlevel) {
                         foreach (ParticleSystem psys in gs.particlesystems)
                         {
                             psys.enableEmission = true;
@@ -1260,7 +1260,7 @@ public class Game : MonoBehaviour
                 }
                 else
                 {
-                    if (targ.activeSelf && text == gamestate.pushtargetlevel && !undoing)
+                    if (targ.activeSelf && islandname == gamestate.pushtargetlevel && !undoing)
                     {
                         eidolonparticles.transform.position = targ.transform.position;
                         eidolonparticles.transform.rotation = targ.transform.rotation;
@@ -1307,12 +1307,12 @@ public class Game : MonoBehaviour
                 for (int gi = 0; gi < ghosts.Count; gi++)
                 {
                     GameObject go = ghosts[gi];
-                    string text = ghostparentnames[gi];
+                    string islandname = ghostparentnames[gi];
 
                     var gs = go.GetComponent<GhostScript>();
 
                     var targ = gs.ghostmodel;
-                    if (!gamestate.LevelCompleted(text))
+                    if (!gamestate.LevelCompleted(islandname))
                     {
                         targ.SetActive(true);
                         foreach (ParticleSystem psys in gs.particlesystems)
@@ -1343,12 +1343,12 @@ public class Game : MonoBehaviour
             for (int gi = 0; gi < ghosts.Count; gi++)
             {
                 GameObject go = ghosts[gi];
-                string text = ghostparentnames[gi];
+                string islandname = ghostparentnames[gi];
                 
                 var gs = go.GetComponent<GhostScript>();
 
                 var targ = gs.ghostmodel;
-                if (text == gamestate.pushtargetlevel)
+                if (islandname == gamestate.pushtargetlevel)
                 {
                     targ.SetActive(false);
                     foreach (ParticleSystem particlesystem in gs.particlesystems)
@@ -1379,7 +1379,7 @@ public class Game : MonoBehaviour
                         sigil.transform.parent = null;
                     }
                 }
-                else if (!gamestate.LevelCompleted(text))
+                else if (!gamestate.LevelCompleted(islandname))
                 {
 
                     if (!targ.activeSelf && !undoing)
