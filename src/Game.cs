@@ -2388,8 +2388,7 @@ public class Game : MonoBehaviour
                 }
 
                 var go = models.transform.GetChild(i).gameObject;
-                int id = etag.id;
-                modeldict.Remove(id);
+                modeldict.Remove(etag.id);
                 if (sigil.transform != null && sigil.transform.parent != null && sigil.transform.parent.parent == go.transform) {
                     sigil.transform.parent = null;
                 }
@@ -2408,8 +2407,7 @@ public class Game : MonoBehaviour
                 var en = gamestate.FromID(etag.id);
                 if (en == null || (e != null && e.id == en.id))
                 {
-                    int id = etag.id;
-                    modeldict.Remove(id);
+                    modeldict.Remove(etag.id);
                     DestroyImmediate(staticmodels.transform.GetChild(i).gameObject);
                 }
             }
