@@ -1746,13 +1746,13 @@ public class Game : MonoBehaviour
                             // direction. This makes a sausage rolling north/west and one facing
                             // south/west spin the right way. e.rot adds its half-turn phase, and
                             // (1 - ammount) unwinds toward the end pose.
-                            int tmp =
+                            int sign =
                                 (e.direction == Direction.South || e.direction == Direction.West) ?
                                     -1 : 1;
-                            tmp *= (m.direction == Direction.North || m.direction == Direction.West) ?
+                            sign *= (m.direction == Direction.North || m.direction == Direction.West) ?
                                     -1 : 1;
                             if (e.type == EntType.sausage)
-                                t.GetChild(0).localRotation = Quaternion.Euler(90, 0, -m.torsion * (e.rot + (1 - ammount)) * 180 * tmp);
+                                t.GetChild(0).localRotation = Quaternion.Euler(90, 0, -m.torsion * (e.rot + (1 - ammount)) * 180 * sign);
                         }
 
                         if (e.type == EntType.fork) {
