@@ -2261,7 +2261,7 @@ public class Game : MonoBehaviour
 			a[pla + playBack].normalizedTime = 1;
 		}
 
-        // "_slow" clips are copies with normal settings. AutomaticTick halves their speed because
+        // "_slow" clips are copies with normal settings. RepositionModels halves their speed because
         // their names end in 'w'. The reverse turn_in copies are listed here, so they must be
         // created first.
         string[] pls = new string[] { "turn_in_r_reverse", "turn_in_l_reverse", "turn_in_r", "turn_in_l", "turn_out_r", "turn_out_l" };
