@@ -42,7 +42,7 @@ public class Rumbler : MonoBehaviour {
 
     void FixedUpdate() {
         Player player = ReInput.players.GetPlayer(0);
-        Joystick joy = player.controllers.GetLastActiveController<Joystick>() as Joystick;
+        Joystick joy = player.controllers.GetLastActiveController<Joystick>();
         if (joy == null) {
             return;
         }
