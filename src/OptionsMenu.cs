@@ -265,8 +265,8 @@ public class OptionsMenu : MonoBehaviour
 						VolumeSetter.UpdateSettings(mixer);
 					}
 				} else if (index == 4) {
-					bool ene = PlayerPrefs.GetInt("rumble_enabled", 1) == 1;
-					if (ene) {
+					bool rumbleenabled = PlayerPrefs.GetInt("rumble_enabled", 1) == 1;
+					if (rumbleenabled) {
 						PlayerPrefs.SetInt("rumble_enabled", 0);
 						JoyInput.rumble_enabled = false;
 						UpdateLabel();
@@ -301,8 +301,8 @@ public class OptionsMenu : MonoBehaviour
 						VolumeSetter.UpdateSettings(mixer);
 					}
 				} else if (index == 4) {
-					bool ene = PlayerPrefs.GetInt("rumble_enabled", 1) == 1;
-					if (!ene) {
+					bool rumbleenabled = PlayerPrefs.GetInt("rumble_enabled", 1) == 1;
+					if (!rumbleenabled) {
 						PlayerPrefs.SetInt("rumble_enabled", 1);
 						JoyInput.rumble_enabled = true;
 						UpdateLabel();
