@@ -165,16 +165,16 @@ public class SaveGame : MonoBehaviour {
 		// The newest save is the one with the largest leading epoch after sorting.
 		string fpath = paths.First (p => p.IndexOf (epochs.Last ().ToString ()) > -1);
 
-		FileInfo finfo2 = new FileInfo (fpath);
+		FileInfo newest = new FileInfo (fpath);
 
 		// Drops the extension, then field 1 is the sausage count, e.g. "1700000000_12_x.sav" gives
 		// 12.
-		string[] parts = finfo2.Name.Split (new char[]{ '.' })[0].Split (new char[]{ '_' });
+		string[] parts = newest.Name.Split (new char[]{ '.' })[0].Split (new char[]{ '_' });
 
 		string sausid = parts [1];
 
 		// Reports the file's creation time, not the timestamp from its name.
-		date = finfo2.CreationTime;
+		date = newest.CreationTime;
 		return ParseUtils.IntParseFast(sausid);
 	}
 		
