@@ -48,8 +48,8 @@ public class SaveSelect : MonoBehaviour {
 			} else {
 				Debug.Log("displaying" + key);
 				panels[i].SetActive(true);
-				var keyi = keys[key];
-				var dat = saves[keyi];
+				var timestamp = keys[key];
+				var dat = saves[timestamp];
 				var gamestate = dat.gamestate;
 
 				sausagecounts[i].text = gamestate.sausagescooked.ToString("000");
