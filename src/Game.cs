@@ -3002,10 +3002,10 @@ public class Game : MonoBehaviour
 
     void SetOverworldMaterials()
     {
-        bool tmpbb = gamestate.bbqsOn();
+        bool bbqson = gamestate.bbqsOn();
         // Any fade still running is stopped, so two fades never fight over the materials.
         StopCoroutine("FadeStuff");
-        StartCoroutine("FadeStuff", tmpbb);
+        StartCoroutine("FadeStuff", bbqson);
     }
 
     void Update()
@@ -3097,16 +3097,16 @@ public class Game : MonoBehaviour
         bbqsparktimer += Time.deltaTime;
         if (gamestate.entitiesspawned)
         {
-            foreach (var idk in gamestate.entities)
+            foreach (var e in gamestate.entities)
             {
-                if (Utility.Dynamic(idk.type))
+                if (Utility.Dynamic(e.type))
                 {
                     // New dynamic entities get models once no world sausage spawns are pending,
                     // because BlueSpawnAnim draws those itself.
-                    if (!modeldict.ContainsKey(idk.id) && gamestate.worldsausagespawns.Count == 0)
+                    if (!modeldict.ContainsKey(e.id) && gamestate.worldsausagespawns.Count == 0)
                     {
-                        var m = RedrawModel(idk);
-                        if (idk.type == EntType.sausage)
+                        var m = RedrawModel(e);
+                        if (e.type == EntType.sausage)
                         {
                             m.transform.GetChild(0).GetChild(0).gameObject.SetActive(true);
                         }
@@ -3226,7 +3226,7 @@ public class Game : MonoBehaviour
     /// Later checks override earlier ones, so with several keys held the priority is right, then
     /// left, then down, then up.
     /// </summary>
-    private Direction Playerinputstring()
+    private Direction PlayerInputDirection()
     {
         Direction action = Direction.None;
         if (ReInput.players.GetPlayer(0).GetButton("up") || JoyInput.PressedUp()) {
@@ -3253,7 +3253,7 @@ public class Game : MonoBehaviour
     {
         if (gamestate.Moving() || exitSequence) { return; }
 
-        Direction dire = Playerinputstring();
+        Direction dire = PlayerInputDirection();
         if (dire == Direction.None) {
             lastturninput = Direction.None;
             lastinputifunsuccessful = Direction.None;
@@ -3797,8 +3797,8 @@ public class Game : MonoBehaviour
                 var t = gamestate.petaltypes[i];
                 // Petal type t picks count, size and color by t modulo each array's length, so the
                 // arrays can differ in length and all must be non-empty.
-                int quadQ = petalcount[t % petalcount.Length];
-                for (int j = 0; j < quadQ; j++)
+                int count = petalcount[t % petalcount.Length];
+                for (int j = 0; j < count; j++)
                 {
                     rustleflag = true;
                     var spawndir = new Vector3(UnityEngine.Random.Range(-1f, 1f), 1, UnityEngine.Random.Range(-1f, 1f));
@@ -3938,7 +3938,7 @@ public class Game : MonoBehaviour
                 // |pushestotry| under 7, ticks are halved to 0.075 s.
                 playermoveticklength = 0.5f;
                 List<Entity> r = gamestate.OverWaterMovements();
-                bool flag = true;
+                bool nonevisible = true;
                 for (int i = 0; i < r.Count; i++)
                 {
                     Entity a = r[i];
@@ -3959,11 +3959,11 @@ public class Game : MonoBehaviour
                     }
                     if (vis)
                     {
-                        flag = false;
+                        nonevisible = false;
                         break;
                     }
                 }
-                if (flag)
+                if (nonevisible)
                 {
                     ticklength = TICKLENGTH / 15f;
                 }
@@ -4352,9 +4352,9 @@ public class Game : MonoBehaviour
 
         const float end = 0.6f;
 
-        const float f3to = 0.05f;
+        const float outlineend = 0.05f;
         briefingtextmaterial.SetFloat("_Cutoff", end);
-        briefingtextoutlinematerial.SetFloat("_Cutoff", f3to);
+        briefingtextoutlinematerial.SetFloat("_Cutoff", outlineend);
         briefingtextmaterial.SetColor("_Color", Color.white);
 
         showingbriefing = true;
@@ -4386,20 +4386,20 @@ public class Game : MonoBehaviour
         const float from = 1f;
         const float end = 0.6f;
 
-        const float f3to = 0.05f;
+        const float outlineend = 0.05f;
         while (elapsed < dur)
         {
             {
                 float v = elapsed / dur;
                 briefingtextmaterial.SetColor("_Color", new Color(v, v, v));
                 briefingtextmaterial.SetFloat("_Cutoff", Mathf.Clamp01(from + (end - from) * v));
-                briefingtextoutlinematerial.SetFloat("_Cutoff", Mathf.Clamp01(from + (f3to - from) * v));
+                briefingtextoutlinematerial.SetFloat("_Cutoff", Mathf.Clamp01(from + (outlineend - from) * v));
                 yield return null;
                 elapsed += Time.deltaTime;
             }
         }
         briefingtextmaterial.SetFloat("_Cutoff", end);
-        briefingtextoutlinematerial.SetFloat("_Cutoff", f3to);
+        briefingtextoutlinematerial.SetFloat("_Cutoff", outlineend);
         briefingtextmaterial.SetColor("_Color", Color.white);
         showingbriefing = true;
     }
@@ -4424,14 +4424,14 @@ public class Game : MonoBehaviour
         const float from = 1f;
         const float end = 0.6f;
 
-        const float f3to = 0.05f;
+        const float outlineend = 0.05f;
         while (elapsed < dur)
         {
             {
                 float v = 1f - (elapsed / dur);
                 briefingtextmaterial.SetColor("_Color", new Color(v, v, v));
                 briefingtextmaterial.SetFloat("_Cutoff", Mathf.Clamp01(from + (end - from) * v));
-                briefingtextoutlinematerial.SetFloat("_Cutoff", Mathf.Clamp01(from + (f3to - from) * v));
+                briefingtextoutlinematerial.SetFloat("_Cutoff", Mathf.Clamp01(from + (outlineend - from) * v));
                 yield return null;
                 elapsed += Time.deltaTime;
             }
