@@ -3853,8 +3853,7 @@ public class Game : MonoBehaviour
         levelNameText.text = tisland.displayname;
         for (int i = 0; i < levelNameTextChildren.Length; i++)
         {
-            TextMesh child = levelNameTextChildren[i];
-            child.text = levelNameText.text;
+            levelNameTextChildren[i].text = levelNameText.text;
         }
         levelNameText.gameObject.SetActive(true);
 
@@ -3916,8 +3915,7 @@ public class Game : MonoBehaviour
 			// speed. Any other horizontal slide resets it to the normal tick.
 			if (gamestate.player != null && gamestate.player.moving && gamestate.player.movement.speed>0.8f)
             {
-                float alatent = gamestate.player.movement.speed;
-                playermoveticklength = 1f / alatent;
+                playermoveticklength = 1f / gamestate.player.movement.speed;
                 for (int i = 0; i < gamestate.movements.Count; i++)
                 {
                     Movement m = gamestate.movements[i];
@@ -3941,8 +3939,7 @@ public class Game : MonoBehaviour
                 bool nonevisible = true;
                 for (int i = 0; i < r.Count; i++)
                 {
-                    Entity a = r[i];
-                    GameObject go = GetDynamicObject(a.id);
+                    GameObject go = GetDynamicObject(r[i].id);
                     if (go == null) { continue; }
                     // Objects without a Renderer are tested by whether their position falls in the
                     // viewport in front of the camera.
@@ -4020,8 +4017,7 @@ public class Game : MonoBehaviour
                 GhostScript petag = playergo.GetComponent<GhostScript>();
                 for (int i = 0; i < petag.particlesystems.Length; i++)
                 {
-                    ParticleSystem p = petag.particlesystems[i];
-                    p.enableEmission = true;
+                    petag.particlesystems[i].enableEmission = true;
                 }
                 if (!particleFizzleSound.isPlaying)
                 {
