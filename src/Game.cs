@@ -3597,7 +3597,7 @@ public class Game : MonoBehaviour
 
         if (gamestate.attachforksfx)
         {
-            asource.PlayOneShot(sfx.sfx_getfork, TICKLENGTH);
+            asource.PlayOneShot(sfx.sfx_getfork, 0.15f);
             gamestate.attachforksfx = false;
         }
         
