@@ -442,9 +442,9 @@ public class Console : MonoBehaviour {
         if (question.Length< width) {
             question += c;
         } else {
-            char[] array = question.ToCharArray();
-            array[width-1] = c;
-            question = new string(array);
+            char[] chars = question.ToCharArray();
+            chars[width-1] = c;
+            question = new string(chars);
         }
         // The trailing "_" is the cursor and is not part of question.
         display[display.Count-1] = question + "_";
