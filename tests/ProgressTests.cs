@@ -4,7 +4,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-// The jobs of the progress issue, each played through the example with an input script: leaving a
+// The progress jobs, each played through the example with an input script: leaving a
 // won island, the save slots, the escape menu and the ending.
 public class ProgressTests : GameTest
 {

@@ -3,7 +3,7 @@ using System.IO;
 using UnityEngine;
 using Xunit;
 
-// The jobs of the start issue, each played through the example with an input script.
+// The start and menu jobs, each played through the example with an input script.
 public class SceneTests : GameTest
 {
     public SceneTests()
