@@ -134,11 +134,9 @@ public class EnvironmentFader : MonoBehaviour
         color.a = this.watersplashmaterial.GetColor("_TintColor").a;
         this.watersplashmaterial2.SetColor("_TintColor", color);
 
-        Light[] array = this.lights;
-        for (int i = 0; i < array.Length; i++)
+        for (int i = 0; i < this.lights.Length; i++)
         {
-            Light light = array[i];
-            light.intensity = environmentDat.lightintensity;
+            this.lights[i].intensity = environmentDat.lightintensity;
         }
         for (int j = 0; j < this.tilesets.Length; j++)
         {

@@ -160,16 +160,13 @@ public class EnvironmentManager : MonoBehaviour
         Color color = this.curdat.water.splashcolor;
         color.a = this.watersplashmaterial.GetColor("_TintColor").a;
         this.watersplashmaterial2.SetColor("_TintColor", color);
-        Light[] array = this.lights;
-        for (int i = 0; i < array.Length; i++)
+        for (int i = 0; i < this.lights.Length; i++)
         {
-            Light light = array[i];
-            light.intensity = this.curdat.lightintensity;
+            this.lights[i].intensity = this.curdat.lightintensity;
         }
-        Material[] array2 = this.terrainmaterials;
-        for (int j = 0; j < array2.Length; j++)
+        for (int j = 0; j < this.terrainmaterials.Length; j++)
         {
-            Material material = array2[j];
+            Material material = this.terrainmaterials[j];
             material.SetColor("_Color", this.curdat.worlddat.color);
             material.SetColor("_HighlightColor", this.curdat.worlddat.high);
             material.SetColor("_ShadowColor", this.curdat.worlddat.shadow);
