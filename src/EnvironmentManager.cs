@@ -69,23 +69,23 @@ public class EnvironmentManager : MonoBehaviour
         /// </summary>
         public static void Lerp(EnvironmentManager.EnvironmentDat curdat, EnvironmentManager.EnvironmentDat a, EnvironmentManager.EnvironmentDat dat, float t, bool fast = false)
         {
-            float t2 = t;
-            float t3 = t;
+            float fogcolort = t;
+            float fogdensityt = t;
             // In a fast fade only one side speeds up: fog colour when fog is getting denser, fog
             // density when it is thinning.
             if (fast)
             {
                 if (curdat.fog.density < dat.fog.density)
                 {
-                    t2 = 10f * t2;
+                    fogcolort = 10f * fogcolort;
                 }
                 else
                 {
-                    t3 = 10f * t3;
+                    fogdensityt = 10f * fogdensityt;
                 }
             }
-            curdat.fog.color = Color.Lerp(a.fog.color, dat.fog.color, t2);
-            curdat.fog.density = Mathf.Lerp(a.fog.density, dat.fog.density, t3);
+            curdat.fog.color = Color.Lerp(a.fog.color, dat.fog.color, fogcolort);
+            curdat.fog.density = Mathf.Lerp(a.fog.density, dat.fog.density, fogdensityt);
             curdat.ambientLight = Color.Lerp(a.ambientLight, dat.ambientLight, t);
             curdat.water.color = Color.Lerp(a.water.color, dat.water.color, t);
             curdat.water.amount = Mathf.Lerp(a.water.amount, dat.water.amount, t);
@@ -107,8 +107,8 @@ public class EnvironmentManager : MonoBehaviour
             curdat.worlddat.shadow = Color.Lerp(a.worlddat.shadow, dat.worlddat.shadow, t);
             curdat.worlddat.displacementHighlight = Color.Lerp(a.worlddat.displacementHighlight, dat.worlddat.displacementHighlight, t);
             curdat.worlddat.displacementShadowColor = Color.Lerp(a.worlddat.displacementShadowColor, dat.worlddat.displacementShadowColor, t);
-            curdat.worlddat.fogDensity = Mathf.Lerp(a.worlddat.fogDensity, dat.worlddat.fogDensity, t3);
-            curdat.worlddat.fogColor = Color.Lerp(a.worlddat.fogColor, dat.worlddat.fogColor, t2);
+            curdat.worlddat.fogDensity = Mathf.Lerp(a.worlddat.fogDensity, dat.worlddat.fogDensity, fogdensityt);
+            curdat.worlddat.fogColor = Color.Lerp(a.worlddat.fogColor, dat.worlddat.fogColor, fogcolort);
         }
         /// <summary>
         /// Parses one EnvironmentDat from XML; bad or mismatched XML throws.
