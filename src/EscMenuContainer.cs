@@ -60,7 +60,7 @@ public class EscMenuContainer : MonoBehaviour {
 		Vector3 worldpos = selector.transform.parent.position + pos;
 		// A zero direction snaps the selector instantly instead of tweening it.
 		if (dir != 0) {
-			iTween.Stop(selector,0);
+			iTween.Stop(selector,false);
 			iTween.MoveTo(selector,worldpos,0.1f);
 		} else {
 			selector.transform.position = worldpos;

@@ -2088,7 +2088,7 @@ public class Game : MonoBehaviour
                     Entity v = gamestate.dynamicentityindex[sctid];
                     // Any earlier bump is stopped and the model snapped to its cell first, so
                     // repeated bumps do not drift.
-                    iTween.Stop(go, 0);
+                    iTween.Stop(go, false);
                     if (v.type == EntType.island) {
                         go.transform.localPosition = v.pos.ToVector(true);
                     }
@@ -2394,7 +2394,7 @@ public class Game : MonoBehaviour
                 }
                 // Stop any iTween on the object before it is destroyed, so no tween is left aimed
                 // at it.
-                iTween.Stop(go, 0);
+                iTween.Stop(go, false);
                 DestroyImmediate(go);
             }
         }
@@ -2637,7 +2637,7 @@ public class Game : MonoBehaviour
                 f.mesh = null;
                 Destroy(m);
             }
-            iTween.Stop(t.gameObject, 0);
+            iTween.Stop(t.gameObject, false);
             DestroyImmediate(t.gameObject);
         }
 
@@ -2831,7 +2831,7 @@ public class Game : MonoBehaviour
         if (playergo != null &&
             playergo.transform.parent != models.transform)
         {
-            iTween.Stop(playergo, 0);
+            iTween.Stop(playergo, false);
             modeldict.Remove(gamestate.player.id);
             DestroyImmediate(playergo);
         }
@@ -3303,10 +3303,10 @@ public class Game : MonoBehaviour
             TakeUndoSnapshot();
             // Stops any bump tween on the player and on what it is fastened to, so the move starts
             // from the exact cell.
-            iTween.Stop(modeldict[gamestate.player.id], 0);
+            iTween.Stop(modeldict[gamestate.player.id], false);
             if (gamestate.player.stuckto >= 0)
             {
-                iTween.Stop(modeldict[gamestate.player.stuckto], 0);
+                iTween.Stop(modeldict[gamestate.player.stuckto], false);
             }
 
             // Clear the wrapped log so DumpLog shows only this input's output.

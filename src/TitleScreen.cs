@@ -294,11 +294,11 @@ public class TitleScreen : MonoBehaviour {
 		var camt = Camera.main.transform;
 		
 		try{
-		iTween.Stop(forks[2*selection], 1);
+		iTween.Stop(forks[2*selection], true);
 		} catch(System.Exception ex) { UnityEngine.Debug.Log(ex.Message); }
 		
 		try{
-		iTween.Stop(forks[2*selection+1], 1);
+		iTween.Stop(forks[2*selection+1], true);
 		} catch(System.Exception ex) { UnityEngine.Debug.Log(ex.Message); }
 		
 		// Punches along the camera's up axis in world space, so the bump reads vertically on

@@ -124,11 +124,11 @@ public class iTween : MonoBehaviour
     // Stops the tweens on target.
     public static void Stop(GameObject target)
     {
-        Stop(target, 0);
+        Stop(target, false);
     }
 
-    // Stops the tweens on target, and those on its children too when includechildren is not 0.
-    public static void Stop(GameObject target, int includechildren)
+    // Stops the tweens on target, and those on its children too when includechildren is set.
+    public static void Stop(GameObject target, bool includechildren)
     {
         foreach (iTween tw in tweens.ToArray()) {
             Transform t = tw.transform;
@@ -136,7 +136,7 @@ public class iTween : MonoBehaviour
                 tw.End();
                 continue;
             }
-            if (includechildren == 0) continue;
+            if (!includechildren) continue;
             for (Transform p = t.parent; p != null; p = p.parent) {
                 if (p == target.transform) {
                     tw.End();
