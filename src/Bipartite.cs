@@ -129,8 +129,8 @@ public class Bipartite{
 		var matchs = new List<int>(match);
 		var L = vlist.Where(i => i >= 1 && i <= n).ToList();
 		var R = vlist.Where(i => i > n).ToList();
-		var matchsExLporAll = matchs.Where(i => i >= 1);
-		var unmatched = vlist.Where(i => !matchsExLporAll.Contains(i) && i >= 1);
+		var matched = matchs.Where(i => i >= 1);
+		var unmatched = vlist.Where(i => !matched.Contains(i) && i >= 1);
 		
 		var T = unmatched.Where(i => i <= n).ToList();
 		bool changed = true;
