@@ -3039,11 +3039,11 @@ public class Game : MonoBehaviour
         if (playergo != null)
         {
             var ppos = playergo.transform.position;
-            const float mincolorval = -1.0f;
-            const float maxcolorval = 5.0f;
+            const float minheight = -1.0f;
+            const float maxheight = 5.0f;
             // Sea loop volume falls as the player climbs. At y = -1 it is 1.0, at y = 2 it is
             // 0.55, and at y = 5 or higher it is 0.1, because Lerp clamps the factor.
-            var fv = (ppos.y - mincolorval) / (maxcolorval - mincolorval);
+            var fv = (ppos.y - minheight) / (maxheight - minheight);
             var vol = Mathf.Lerp(1f, 0.1f, fv);
             seaLoopQuiet.volume = vol;
         }
